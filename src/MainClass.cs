@@ -82,10 +82,9 @@ namespace MonoTail
 						while(currentPos < fileSize )
 						{
 							byte[] currentByte = reader.ReadBytes(1);
-							// Byte 0 and byte lastPos are never printed, because the test is
-							// strictly greater. With lastPos 0 on a new 5-byte file, bytes 1 to 4
-							// are printed.
-							if (currentPos > lastPos)
+							// Bytes from lastPos on are new. With lastPos 0 on a new 5-byte file,
+							// bytes 0 to 4 are printed.
+							if (currentPos >= lastPos)
 							{
 								//our ascii encoding conversion gets the text equivalent
 								Console.Write(ascii.GetString(currentByte));
@@ -94,7 +93,7 @@ namespace MonoTail
 						}
 					
 						//our watchMap key is the full path of file
-						fileWatchMap[path] = fileSize-1;
+						fileWatchMap[path] = fileSize;
 						retry = false;
 					}
 					catch(Exception e)
@@ -209,8 +208,8 @@ namespace MonoTail
 				}
 				else
 				{
-					// A path is added with position 0, so the first read of that file skips byte
-					// 0.
+					// A path is added with position 0, so the first read of that file prints it
+					// whole.
 					fileWatchMap.Add(path, 0);
 					lastPos = 0;
 				}	
@@ -286,7 +285,7 @@ namespace MonoTail
 							continue;
 						}	
 						
-						if(len > 1)
+						if(len > 0)
 						{
 							var number = 0;
 							try
