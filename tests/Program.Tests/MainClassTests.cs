@@ -83,7 +83,7 @@ namespace MonoTail.Tests
 
 			tail("-3", file);
 
-			Assert.Equal("line 28\nline 29\nline 30\n", takeOutput().Replace("\r\n", "\n"));
+			Assert.Equal("line 28\nline 29\nline 30\n", takeOutput());
 		}
 
 		[Fact]
@@ -126,7 +126,7 @@ namespace MonoTail.Tests
 			File.Move(dir + ".new", file);
 
 			string text = "";
-			for(int i = 0; i < 50 && !(text.Contains("File: " + file) && text.Contains("hello world\n")); i++)
+			for(int i = 0; i < 50 && !text.Contains("hello world\n"); i++)
 			{
 				Thread.Sleep(100);
 				text = output.ToString();
