@@ -71,9 +71,11 @@ namespace MonoTail
 				{
 					try
 					{
-						// File.Open can throw while the writer still holds the file. The catch
-						// counts the failure and the loop tries again, up to four attempts in all.
-						BinaryReader reader = new BinaryReader(File.Open(path, FileMode.Open));
+						// The file is opened for reading only and shared, so a writer that holds it
+						// open neither blocks this read nor is locked out by it. If File.Open still
+						// throws, the catch counts the failure and the loop tries again, up to four
+						// attempts in all.
+						BinaryReader reader = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
 						
 						//file is longer than last time we read file, so print every byte
 						using (reader)
@@ -126,7 +128,16 @@ namespace MonoTail
 		private static void fileWatchFunction()
 		{
 			FileSystemWatcher watcher = new FileSystemWatcher ();
-			watcher.Path = path;
+			// A file is watched through its directory, with its name as the filter.
+			if(File.Exists(path))
+			{
+				watcher.Path = Path.GetDirectoryName(Path.GetFullPath(path));
+				watcher.Filter = Path.GetFileName(path);
+			}
+			else
+			{
+				watcher.Path = path;
+			}
 			
 			//see http://msdn.microsoft.com/en-us/library/system.io.notifyfilters%28v=vs.110%29.aspx
 			watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | 
@@ -280,19 +291,25 @@ namespace MonoTail
 						
 						//do this pre-emptively in order to set watch=true before
 						//setting default value of lineCount below.
-						if(param.Substring(1,1).Contains("f") && len == 1 ){
+						if(len == 1 && param.Substring(1,1).Contains("f")){
 							watch = true;
 							continue;
 						}	
 						
 						if(len > 0)
 						{
+							// A count may come with the follow letter, as in -50f.
+							if(param.Contains("f"))
+							{
+								watch = true;
+							}
+							
 							var number = 0;
 							try
 							{
 								// If the conversion throws, number stays 0, and a zero or negative
 								// result leaves lineCount unchanged.
-								number = Convert.ToInt32(param.Substring(1,len));
+								number = Convert.ToInt32(param.Substring(1,len).Replace("f", ""));
 							}
 							catch(Exception)
 							{
@@ -309,8 +326,8 @@ namespace MonoTail
 					} //end starts with "-" check
 				} //end for
 				
-				//set our last param as the filename
-				path = args[args.Length-1];
+				//set our last param that is not a flag as the filename
+				path = args.LastOrDefault(arg => !arg.StartsWith("-"));
 			}
 			else if(args.Length == 1)
 			{

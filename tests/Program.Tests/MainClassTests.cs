@@ -111,28 +111,42 @@ namespace MonoTail.Tests
 			reset();
 			call("parseArg", new object[] { new[] { "-x", "app.log" } });
 			Assert.Equal(10, get("lineCount"));
+
+			reset();
+			call("parseArg", new object[] { new[] { "app.log", "-50f" } });
+			Assert.Equal(50, get("lineCount"));
+			Assert.Equal(true, get("watch"));
+			Assert.Equal("app.log", get("path"));
 		}
 
 		[Fact]
 		public void watchPrintsANewFileWholeUnderItsHeader()
 		{
-			string file = Path.Combine(dir, "a.log");
-			call("parseArg", new object[] { new[] { "-f", dir } });
+			// A file path is watched through its directory.
+			string watched = Path.Combine(dir, "b.log");
+			File.WriteAllText(watched, "");
+			call("parseArg", new object[] { new[] { watched, "-f" } });
 			call("fileWatchFunction");
+			File.AppendAllText(watched, "again\n");
+			Assert.Contains("again\n", waitFor("again\n"));
 
-			// .NET's own writer locks the file until it closes it, and the program's four quick tries
-			// to open it would fail; a file moved in whole is seen as a writer that takes no lock.
-			File.WriteAllText(dir + ".new", "hello world\n");
-			File.Move(dir + ".new", file);
+			string file = Path.Combine(dir, "a.log");
+			set("path", dir);
+			call("fileWatchFunction");
+			File.WriteAllText(file, "hello world\n");
+			Assert.Contains("hello world\n", waitFor("hello world\n"));
+			Assert.Contains("File: " + file, output.ToString());
+		}
 
+		private string waitFor(string expected)
+		{
 			string text = "";
-			for(int i = 0; i < 50 && !text.Contains("hello world\n"); i++)
+			for(int i = 0; i < 50 && !text.Contains(expected); i++)
 			{
 				Thread.Sleep(100);
 				text = output.ToString();
 			}
-			Assert.Contains("File: " + file, text);
-			Assert.Contains("hello world\n", text);
+			return text;
 		}
 
 		[Fact]
@@ -143,8 +157,13 @@ namespace MonoTail.Tests
 			call("printAllNewLines", file);
 			Assert.Equal("first\n", takeOutput());
 
-			File.AppendAllText(file, "second\n");
-			call("printAllNewLines", file);
+			// A writer that holds the file open, as a logger does, neither blocks the read nor is locked out.
+			using(StreamWriter writer = new StreamWriter(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Read)))
+			{
+				writer.Write("second\n");
+				writer.Flush();
+				call("printAllNewLines", file);
+			}
 			Assert.Equal("second\n", takeOutput());
 			// OnChanged reads the file again only while the stored position differs from its size.
 			Assert.Equal(new FileInfo(file).Length, ((Dictionary<string, long>)get("fileWatchMap"))[file]);
