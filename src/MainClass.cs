@@ -71,10 +71,9 @@ namespace MonoTail
 				{
 					try
 					{
-						// The file is opened for reading only and shared, so a writer that holds it
-						// open neither blocks this read nor is locked out by it. If File.Open still
-						// throws, the catch counts the failure and the loop tries again, up to four
-						// attempts in all.
+						// Opened read-only and shared, so a writer holding the file neither blocks
+						// nor is blocked. If File.Open still throws, the catch counts the failure
+						// and the loop tries again, up to four attempts in all.
 						BinaryReader reader = new BinaryReader(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
 						
 						//file is longer than last time we read file, so print every byte

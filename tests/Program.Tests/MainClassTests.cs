@@ -157,7 +157,7 @@ namespace MonoTail.Tests
 			call("printAllNewLines", file);
 			Assert.Equal("first\n", takeOutput());
 
-			// A writer that holds the file open, as a logger does, neither blocks the read nor is locked out.
+			// A writer that holds the file open, as a logger does, does not block the read.
 			using(StreamWriter writer = new StreamWriter(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Read)))
 			{
 				writer.Write("second\n");
