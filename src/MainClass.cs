@@ -35,7 +35,7 @@ namespace MonoTail
 			
 			// Main blocks here until q is pressed. Watching needs this, because the watcher is
 			// only reachable through a local variable and its events stop once the process exits.
-			char key = Convert.ToChar(" ");
+			char key = ' ';
 			do
 			{
 				key = Console.ReadKey().KeyChar;
