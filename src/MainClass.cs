@@ -297,7 +297,7 @@ namespace MonoTail
 						
 						if(len > 0)
 						{
-							// A count may come with the follow letter, as in -50f.
+							// A count may be joined with f, as in -50f.
 							if(param.Contains("f"))
 							{
 								watch = true;
